@@ -45,13 +45,13 @@ namespace FENLEVIO
                 // Rows are 12 pixels apart. Signals 0..49 fill the left column and 50..99 the
                 // right, so the last row sits at y 598, above the button at 640.
                 labels[i].Location = new Point(10, 10+i*12);
-                labels[i].Size = new Size(120, 12);
+                labels[i].Size = new Size(120, 14);
 
                 labels2[i].Location = new Point(130, 10 + i * 12);
-                labels2[i].Size = new Size(80, 12);
+                labels2[i].Size = new Size(80, 14);
 
                 labels3[i].Location = new Point(210, 10 + i * 12);
-                labels3[i].Size = new Size(80, 12);
+                labels3[i].Size = new Size(80, 14);
                
                 this.Controls.Add(labels[i]);
                 this.Controls.Add(labels2[i]);
@@ -80,13 +80,13 @@ namespace FENLEVIO
                 }
 
                 labels[i].Location = new Point(300, 10 + (i-50) * 12);
-                labels[i].Size = new Size(120, 12);
+                labels[i].Size = new Size(120, 14);
 
                 labels2[i].Location = new Point(420, 10 + (i-50) * 12);
-                labels2[i].Size = new Size(80, 12);
+                labels2[i].Size = new Size(80, 14);
 
                 labels3[i].Location = new Point(500, 10 + (i-50) * 12);
-                labels3[i].Size = new Size(80, 12);
+                labels3[i].Size = new Size(80, 14);
 
                 this.Controls.Add(labels[i]);
                 this.Controls.Add(labels2[i]);
