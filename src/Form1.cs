@@ -127,6 +127,19 @@ namespace FENLEVIO
         Form1.tramaCalibrator tc;
         void recv(IAsyncResult res)
         {
+            // The labels belong to the form's thread, so a receive that ends on a pool thread is
+            // handed to it. Once the form is closed BeginInvoke throws, and receiving ends there.
+            if (this.InvokeRequired)
+            {
+                try
+                {
+                    this.BeginInvoke(new AsyncCallback(recv), res);
+                }
+                catch (InvalidOperationException)
+                {
+                }
+                return;
+            }
             Byte[] received = new Byte[2000];
             int i = 0;
             int localPort = 1512;
@@ -266,7 +279,7 @@ namespace FENLEVIO
                 }
             }
              // The next receive is armed only after the whole frame is processed, so frames are
-             // handled one at a time.
+             // handled one at a time, on the form's thread, where closing can't interrupt them.
              this.listener.BeginReceive(new AsyncCallback(recv), null);
         }
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)

@@ -111,7 +111,11 @@ namespace FENLEVIO.Tests
                 Fill(frame, 2, "PRESSURE", 0, 3.25f);
                 Fill(frame, 50, "LEVEL", 0, 0);
                 Fill(frame, 51, "VALVE", 1.5f, 20);
+                // The labels change on the form's own thread, not on the receive's pool thread.
+                int changedOn = 0;
+                Row(form, 0)[0].TextChanged += (sender, e) => changedOn = Thread.CurrentThread.ManagedThreadId;
                 Send(frame, form, 51, Color.Red);
+                Assert.Equal(Thread.CurrentThread.ManagedThreadId, changedOn);
                 AssertRow(form, 0, Color.Red, "TEMP", "12.50", "00.00");
                 AssertRow(form, 1, Color.Blue, "FLOW", "00.00", "00.00");
                 AssertRow(form, 2, Color.Red, "PRESSURE", "00.00", "03.25");
