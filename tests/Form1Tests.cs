@@ -56,8 +56,9 @@ namespace FENLEVIO.Tests
             BitConverter.GetBytes(second).CopyTo(frame, 1600 + i * 4);
         }
 
-        // Sends the datagram and waits until recv, on its pool thread, has given the second value
-        // of row last, the last label that the frame changes, the colour that the frame gives it.
+        // Sends the datagram and pumps the form's messages until recv, on the form's thread, has
+        // given the second value of row last, the last label that the frame changes, the colour
+        // that the frame gives it.
         static void Send(byte[] datagram, Form1 form, int last, Color color)
         {
             using (UdpClient sender = new UdpClient())
