@@ -122,7 +122,7 @@ namespace FENLEVIO
             /// 4-byte floats (1200..1599), then 100 second values (1600..1999).
             /// </summary>
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2000, ArraySubType = UnmanagedType.I1)]
-            public byte[] array123;
+            public byte[] bytes;
         }
         Form1.tramaCalibrator tc;
         void recv(IAsyncResult res)
@@ -177,9 +177,9 @@ namespace FENLEVIO
                 {
                     // A name ends at its first zero byte or after 12 bytes, so a 12-character name
                     // needs no terminator. Each byte becomes the char with that code.
-                    if (tc.array123[i * 12 + contt] == 0) break;
-                    s += (char)(tc.array123[i * 12 + contt]);
-                    s_1 += (char)(tc.array123[i * 12 + contt]);
+                    if (tc.bytes[i * 12 + contt] == 0) break;
+                    s += (char)(tc.bytes[i * 12 + contt]);
+                    s_1 += (char)(tc.bytes[i * 12 + contt]);
                 }
                 
                 // The first empty name ends this half of the frame. Rows after it keep whatever
@@ -191,14 +191,14 @@ namespace FENLEVIO
                 if (contt > 4) s += "\t\t";
                 // Signal i's first value starts at 1200 + i*4, so signal 3 reads bytes 1212..1215.
                 // BitConverter uses the host's byte order.
-                float a1 = BitConverter.ToSingle(tc.array123, 1200 + i * 4);
+                float a1 = BitConverter.ToSingle(tc.bytes, 1200 + i * 4);
                 // Any value above 99 or below zero is shown as 99.99. Since 99.99 is above 0.001,
                 // a capped signal is always shown in red.
                 if (a1 > 99 || a1 < 0)
                     a1 = 99.99f;
                 labels2[i].Text = a1.ToString("00.00");
                 s += a1.ToString("00.00") + "\t\t";
-                float a2 = BitConverter.ToSingle(tc.array123, 1600 + i * 4);
+                float a2 = BitConverter.ToSingle(tc.bytes, 1600 + i * 4);
                 if (a2 > 99 || a2 < 0)
                     a2 = 99.99f;
                 labels3[i].Text = a2.ToString("00.00");
@@ -237,21 +237,21 @@ namespace FENLEVIO
                 contt2 = 0;
                 for (; contt2 < 12; contt2++)
                 {
-                    if (tc.array123[i * 12 + contt2] == 0) break;
-                    s2 += (char)(tc.array123[i * 12 + contt2]);
-                    s_1 += (char)(tc.array123[i * 12 + contt2]);
+                    if (tc.bytes[i * 12 + contt2] == 0) break;
+                    s2 += (char)(tc.bytes[i * 12 + contt2]);
+                    s_1 += (char)(tc.bytes[i * 12 + contt2]);
                 }
                 if (contt2 == 0) break;
                 labels[i].Text = s_1;
                 s2 += "  ";
                 if (contt2 <= 4) s2 += "\t\t\t";
                 if (contt2 > 4) s2 += "\t\t";
-                float a1 = BitConverter.ToSingle(tc.array123, 1200 + i * 4);
+                float a1 = BitConverter.ToSingle(tc.bytes, 1200 + i * 4);
                 if (a1 > 99 || a1 < 0)
                     a1 = 99.99f;
                 s2 += a1.ToString("00.00") + "\t\t";
                 labels2[i].Text = a1.ToString("00.00");
-                float a2 = BitConverter.ToSingle(tc.array123, 1600 + i * 4);
+                float a2 = BitConverter.ToSingle(tc.bytes, 1600 + i * 4);
                 if (a2 > 99 || a2 < 0)
                     a2 = 99.99f;
                 s2 += a2.ToString("00.00") + "\n";
