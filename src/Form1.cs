@@ -168,27 +168,27 @@ namespace FENLEVIO
 
             string s = "";
             string s_1 = "";
-            int contt=0;
+            int nameLength=0;
             for (i = 0; i < 50; i++)
             {
                 s_1 = "";
-                contt = 0;
-                for (; contt < 12 ; contt++)
+                nameLength = 0;
+                for (; nameLength < 12 ; nameLength++)
                 {
                     // A name ends at its first zero byte or after 12 bytes, so a 12-character name
                     // needs no terminator. Each byte becomes the char with that code.
-                    if (tc.bytes[i * 12 + contt] == 0) break;
-                    s += (char)(tc.bytes[i * 12 + contt]);
-                    s_1 += (char)(tc.bytes[i * 12 + contt]);
+                    if (tc.bytes[i * 12 + nameLength] == 0) break;
+                    s += (char)(tc.bytes[i * 12 + nameLength]);
+                    s_1 += (char)(tc.bytes[i * 12 + nameLength]);
                 }
                 
                 // The first empty name ends this half of the frame. Rows after it keep whatever
                 // the previous frame left there.
-                if (contt == 0) break;
+                if (nameLength == 0) break;
                 labels[i].Text = s_1;
                 s += "  ";
-                if (contt <= 4) s += "\t\t\t";
-                if (contt > 4) s += "\t\t";
+                if (nameLength <= 4) s += "\t\t\t";
+                if (nameLength > 4) s += "\t\t";
                 // Signal i's first value starts at 1200 + i*4, so signal 3 reads bytes 1212..1215.
                 // BitConverter uses the host's byte order.
                 float a1 = BitConverter.ToSingle(tc.bytes, 1200 + i * 4);
@@ -229,23 +229,23 @@ namespace FENLEVIO
             }
             string s2 = "";
             s2 = "";
-            int contt2;
+            int nameLength2;
             // Signals 50..99 use name slots 600..1199 and value offsets 1400 and 1800 onward.
             for (i = 50; i < 100; i++)
             {
                 s_1 = "";
-                contt2 = 0;
-                for (; contt2 < 12; contt2++)
+                nameLength2 = 0;
+                for (; nameLength2 < 12; nameLength2++)
                 {
-                    if (tc.bytes[i * 12 + contt2] == 0) break;
-                    s2 += (char)(tc.bytes[i * 12 + contt2]);
-                    s_1 += (char)(tc.bytes[i * 12 + contt2]);
+                    if (tc.bytes[i * 12 + nameLength2] == 0) break;
+                    s2 += (char)(tc.bytes[i * 12 + nameLength2]);
+                    s_1 += (char)(tc.bytes[i * 12 + nameLength2]);
                 }
-                if (contt2 == 0) break;
+                if (nameLength2 == 0) break;
                 labels[i].Text = s_1;
                 s2 += "  ";
-                if (contt2 <= 4) s2 += "\t\t\t";
-                if (contt2 > 4) s2 += "\t\t";
+                if (nameLength2 <= 4) s2 += "\t\t\t";
+                if (nameLength2 > 4) s2 += "\t\t";
                 float a1 = BitConverter.ToSingle(tc.bytes, 1200 + i * 4);
                 if (a1 > 99 || a1 < 0)
                     a1 = 99.99f;
