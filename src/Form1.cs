@@ -228,7 +228,6 @@ namespace FENLEVIO
                 }
             }
             string s2 = "";
-            s2 = "";
             int nameLength2;
             // Signals 50..99 use name slots 600..1199 and value offsets 1400 and 1800 onward.
             for (i = 50; i < 100; i++)
